@@ -1,0 +1,6 @@
+namespace Controller
+{
+	public partial class App : System.Windows.Application
+	{
+	}
+}

@@ -1,0 +1,117 @@
+namespace Velvetia.SimpleServerMonitor
+{
+    using Velvetia.Core.Utils;
+    using Velvetia.SimpleServerMonitor.Settings;
+    using System;
+    using System.ComponentModel;
+    using System.ServiceProcess;
+    using System.Threading;
+
+    /// <summary>
+    /// Windows service that samples on a timer. Pause, stop and shutdown all end the timer, flush
+    /// the log and save settings.
+    /// </summary>
+    public class Monitor : ServiceBase
+    {
+        private IContainer components = null;
+        private Timer serviceTimer;
+
+        public Monitor()
+        {
+            this.InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (this.components != null))
+            {
+                this.components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            base.CanPauseAndContinue = true;
+            base.ServiceName = "SSM";
+        }
+
+        protected override void OnContinue()
+        {
+            base.OnContinue();
+            this.StartTimer();
+        }
+
+        protected override void OnCustomCommand(int command)
+        {
+            base.OnCustomCommand(command);
+            // Service control codes 128 to 255 are custom commands. Code 150 reloads settings in
+            // place, but a running timer keeps its old period until the next pause and continue,
+            // or a restart.
+            if (command == 150)
+            {
+                Velvetia.SimpleServerMonitor.Settings.Current.Load();
+            }
+        }
+
+        protected override void OnPause()
+        {
+            base.OnPause();
+            this.StopTimer();
+        }
+
+        protected override void OnShutdown()
+        {
+            base.OnShutdown();
+            this.StopTimer();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            base.OnStart(args);
+            // Settings must load before StartTimer, because the timer period is read from
+            // PingInterval.
+            Velvetia.SimpleServerMonitor.Settings.Current.Load();
+            this.StartTimer();
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
+            this.StopTimer();
+        }
+
+        private void serviceTimer_DoWork(object sender)
+        {
+            try
+            {
+            }
+            catch (Exception ex)
+            {
+                ErrorManager.LogError(ex, "Error inside the Timer DoWork.");
+            }
+        }
+
+        private void StartTimer()
+        {
+            // Due time 0 fires the first tick at once. The period is PingInterval seconds, so 30
+            // gives 30000 ms. PingInterval must stay at or below 2147483, or the multiplication
+            // overflows int. A PingInterval of 0 makes the callback run only once.
+            this.serviceTimer = new Timer(new TimerCallback(this.serviceTimer_DoWork), null, 0, Velvetia.SimpleServerMonitor.Settings.Current.Service.PingInterval * 1000);
+        }
+
+        private void StopTimer()
+        {
+            // Stop can follow pause, so the timer may already be null here.
+            if (this.serviceTimer != null)
+            {
+                this.serviceTimer.Dispose();
+            }
+            this.serviceTimer = null;
+            // This runs on every pause, stop and shutdown, so buffered log lines and settings are
+            // written before the process can end.
+            LogManager.Flush();
+            Velvetia.SimpleServerMonitor.Settings.Current.Save();
+        }
+    }
+}
