@@ -204,7 +204,7 @@ namespace SSM.WebReports
         {
             // The monitor is shared through the application cache, so successive GetNextValue
             // calls across requests read from one counter.
-            PerfMonitor monitorCpu = GetCache("CpuMonitor", new PerfMonitor(PerfMonitorType.Processor_TOTAL__Processor_Time));
+            PerfMonitor monitorCpu = GetCache("CpuMonitor", new PerfMonitor(PerfMonitorType.CpuLoad));
             int loadCpu = Convert.ToInt32(monitorCpu.GetNextValue());
 
             ScriptManager.RegisterStartupScript(this, typeof(Page), "GaugeCpu", "SetGaugeValue(gaugeCpu, " + loadCpu + ");", true);
@@ -212,7 +212,7 @@ namespace SSM.WebReports
 
         private void GetMemoryLoad()
         {
-            PerfMonitor monitorMemory = GetCache("MemoryMonitor", new PerfMonitor(PerfMonitorType.Memory_Page_Faults_sec));
+            PerfMonitor monitorMemory = GetCache("MemoryMonitor", new PerfMonitor(PerfMonitorType.MemoryUsage));
             int loadMemory = Convert.ToInt32(monitorMemory.GetNextValue());
 
             ScriptManager.RegisterStartupScript(this, typeof(Page), "GaugeMemory", "SetGaugeValue(gaugeMemory, " + loadMemory + ");", true);
@@ -220,7 +220,7 @@ namespace SSM.WebReports
 
         private void GetDiskLoad()
         {
-            PerfMonitor monitorDisk = GetCache("DiskMonitor", new PerfMonitor(PerfMonitorType.PhysicalDisk_TOTAL__Free_Megabytes));
+            PerfMonitor monitorDisk = GetCache("DiskMonitor", new PerfMonitor(PerfMonitorType.DiskFreeSpace));
             // The gauge shows 100 minus the counter value.
             int loadDisk = 100 - Convert.ToInt32(monitorDisk.GetNextValue());
 
@@ -282,7 +282,7 @@ namespace SSM.WebReports
                 networkName = networkName.Replace("(", "[");
                 networkName = networkName.Replace(")", "]");
 
-                monitorNetwork = new PerfMonitor(PerfMonitorType.Network_Interface_Bytes_Received_sec, networkName, maxSpeed);
+                monitorNetwork = new PerfMonitor(PerfMonitorType.NetworkBytesPerSecReceived, networkName, maxSpeed);
                 SetCache("NetworkMonitor", monitorNetwork);
             }
 
@@ -320,7 +320,7 @@ namespace SSM.WebReports
 
         private void GetTcpInfo()
         {
-            PerfMonitor monitor = GetCache("TcpMonitor", new PerfMonitor(PerfMonitorType.TCPv4_TCPv6_Connections_Established));
+            PerfMonitor monitor = GetCache("TcpMonitor", new PerfMonitor(PerfMonitorType.TcpConnectionsEstablished));
             int tcpEstablished = Convert.ToInt32(monitor.GetNextValue());
 
             LblTcpConnectionsValue.Text = tcpEstablished.ToString();

@@ -496,7 +496,7 @@ namespace Velvetia.SimpleServerMonitor
             foreach (LogItem item in items)
             {
                 MailMessage message = GetMessage(item);
-                MailUtil.Send(message);
+                MailUtil.Send(message, Current.Smtp.Host, Current.Smtp.Port, Current.Smtp.Ssl, Current.Smtp.User, Current.Smtp.Password);
             }
         }
     }
