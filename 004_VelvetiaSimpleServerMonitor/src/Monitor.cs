@@ -85,11 +85,35 @@ namespace Velvetia.SimpleServerMonitor
         {
             try
             {
+                DataCollector.Run();
+                DataCollector.RaisedCpuWarning = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuWarning, Current.Cpu.WarningInterval);
+                DataCollector.RaisedCpuCritical = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuCritical, Current.Cpu.CriticalInterval);
+                DataCollector.RaisedMemoryWarning = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryWarning, Current.Memory.WarningInterval);
+                DataCollector.RaisedMemoryCritical = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryCritical, Current.Memory.CriticalInterval);
+                DataCollector.RaisedDiskWarning = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskWarning, Current.Disk.WarningInterval);
+                DataCollector.RaisedDiskCritical = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskCritical, Current.Disk.CriticalInterval);
+                DataCollector.RaisedNetworkWarning = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkWarning, Current.Network.WarningInterval);
+                DataCollector.RaisedNetworkCritical = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkCritical, Current.Network.CriticalInterval);
             }
             catch (Exception ex)
             {
                 ErrorManager.LogError(ex, "Error inside the Timer DoWork.");
             }
+        }
+
+        /// <summary>
+        /// Once a state raised at the given time has lasted the interval in seconds, the alerts are
+        /// e-mailed on a pool thread and the time returned is now, so while the state lasts the
+        /// next e-mail waits another interval. Otherwise the raised time is returned as it is.
+        /// </summary>
+        internal static DateTime SendAlerts(LogItemCollection logs, DateTime raised, int interval)
+        {
+            if (DateTime.Now < raised.AddSeconds(interval))
+            {
+                return raised;
+            }
+            ThreadPool.QueueUserWorkItem(new WaitCallback(EmailManager.SendAsync), logs.GetAlerts());
+            return DateTime.Now;
         }
 
         private void StartTimer()

@@ -96,16 +96,16 @@ namespace Velvetia.SimpleServerMonitor
         }
 
         /// <summary>
-        /// When raised, this returns the current time, unless the stored time is later, in which
-        /// case the stored time is kept. When not raised, it returns a sentinel one year before
-        /// DateTime.MaxValue, so adding up to 365 days to the sentinel stays in range. A stored
-        /// default value (MinValue) is replaced by Now on the first raise.
+        /// When raised, this returns the time the current spell began: the stored time while the
+        /// spell lasts, or the current time when the stored one is the default value (MinValue) or
+        /// the not-raised sentinel. When not raised, it returns that sentinel, one year before
+        /// DateTime.MaxValue, so adding up to 365 days to it stays in range.
         /// </summary>
         private static DateTime CheckRaisedAlert(bool raised, DateTime lastRaised)
         {
             if (raised)
             {
-                if (DateTime.Now >= lastRaised)
+                if (lastRaised == DateTime.MinValue || DateTime.Now < lastRaised)
                 {
                     return DateTime.Now;
                 }
@@ -420,7 +420,7 @@ namespace Velvetia.SimpleServerMonitor
 
     internal class EmailManager
     {
-        private static string _TemplatesPath;
+        private static string _TemplatesPath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + "\\Templates\\";
         internal static string TemplatesPath
         {
             get
@@ -459,6 +459,10 @@ namespace Velvetia.SimpleServerMonitor
         {
             MailMessage message = LoadTemplate(item.ItemType);
             message.Body = ReplaceKeywords(message.Body, item);
+            message.IsBodyHtml = true;
+            message.From = new MailAddress(Current.Email.From);
+            message.To.Add(Current.Email.To);
+            message.Subject = Current.Email.Subject.Replace("[ITEM]", item.ItemType.ToString());
             return message;
         }
 
@@ -487,7 +491,21 @@ namespace Velvetia.SimpleServerMonitor
         /// </summary>
         internal static void SendAsync(object items)
         {
-            Send((LogItemCollection)items);
+            // This runs on its own thread, so a failure is logged here and never ends the service.
+            try
+            {
+                Send((LogItemCollection)items);
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    ErrorManager.LogError(ex, "Could not send the alert e-mail.");
+                }
+                catch
+                {
+                }
+            }
         }
 
         internal static void Send(LogItemCollection items)
@@ -515,39 +533,36 @@ namespace Velvetia.SimpleServerMonitor
         }
 
         /// <summary>
-        /// This works on a copy. Each original item that is Critical is appended again, and every
-        /// later entry with the same type and title is removed. Each original item that is Warning
-        /// is appended again.
+        /// This works on a copy and returns only the Critical and Warning items. After a Critical
+        /// item, every later entry with the same type and title is dropped.
         /// </summary>
         internal LogItemCollection GetAlerts()
         {
             LogItemCollection alerts = new LogItemCollection();
+            LogItemCollection allItems = new LogItemCollection();
             foreach (LogItem item in this)
             {
-                alerts.Add(item);
+                allItems.Add(item);
             }
             int i = 0;
-            int originalCount = alerts.Count;
-            // The loop stops at whichever is smaller, the original count or the current count,
-            // because removals shrink the list.
-            for (i = 0; i < originalCount && i < alerts.Count; i++)
+            for (i = 0; i < allItems.Count; i++)
             {
-                if (alerts[i].Severity == AlertSeverity.Critical)
+                if (allItems[i].Severity == AlertSeverity.Critical)
                 {
-                    alerts.Add(alerts[i]);
-                    for (int j = i + 1; j < alerts.Count(); j++)
+                    alerts.Add(allItems[i]);
+                    for (int j = i + 1; j < allItems.Count(); j++)
                     {
-                        if ((alerts[i].ItemType == alerts[j].ItemType) && (alerts[i].Title == alerts[j].Title))
+                        if ((allItems[i].ItemType == allItems[j].ItemType) && (allItems[i].Title == allItems[j].Title))
                         {
-                            alerts.RemoveAt(j);
+                            allItems.RemoveAt(j);
                             // Stepping back re-checks the element that shifted into position j.
                             j--;
                         }
                     }
                 }
-                if (alerts[i].Severity == AlertSeverity.Warning)
+                if (allItems[i].Severity == AlertSeverity.Warning)
                 {
-                    alerts.Add(alerts[i]);
+                    alerts.Add(allItems[i]);
                 }
             }
             return alerts;
