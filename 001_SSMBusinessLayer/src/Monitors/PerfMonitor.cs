@@ -209,10 +209,9 @@ namespace SSM.BusinessLayer.Monitors
                 if (counterNameLowered == "% committed bytes in use") return PerfMonitorType.MemoryUsage; else return PerfMonitorType.Memory;
             }
 
-            // "% Free Space" has no branch here, so a DiskFreeSpace monitor reports Type Disk and
-            // Title "Disk".
             if (catNameLowered == "logicaldisk")
             {
+                if (counterNameLowered == "% free space") return PerfMonitorType.DiskFreeSpace;
                 if (counterNameLowered == "% disk time") return PerfMonitorType.DiskLoadTotal;
                 if (counterNameLowered == "% disk read time") return PerfMonitorType.DiskLoadRead;
                 if (counterNameLowered == "% disk write time") return PerfMonitorType.DiskLoadWrite;

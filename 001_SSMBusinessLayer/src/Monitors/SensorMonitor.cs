@@ -80,9 +80,26 @@ namespace SSM.BusinessLayer.Monitors
             }
         }
 
+        /// <summary>
+        /// Reads the first object the query finds: DesiredSpeed for the fan types and
+        /// CurrentReading for the temperature types. Generic has no query and reads 0, as does a
+        /// query that finds no object.
+        /// </summary>
         private float GetWmiObjectValue()
         {
             float value = default(float);
+
+            if (Type == SensorMonitorType.Generic)
+            {
+                return value;
+            }
+
+            string property = (Type == SensorMonitorType.CpuFan || Type == SensorMonitorType.MotherboardFan) ? "DesiredSpeed" : "CurrentReading";
+            foreach (ManagementObject sensor in WmiSearcher.Get())
+            {
+                value = Convert.ToSingle(sensor.Properties[property].Value);
+                break;
+            }
 
             return value;
         }
