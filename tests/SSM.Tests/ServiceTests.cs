@@ -98,7 +98,7 @@ namespace SSM.Tests
         public void AlertsWaitForTheirIntervalAndThenAnotherOne()
         {
             LogItemCollection logs = new LogItemCollection();
-            logs.Add(new LogItem(MonitoredItemType.Cpu, 80, "CPU0", "2000MHz") { Severity = AlertSeverity.Warning });
+            logs.Add(new LogItem(MonitoredItemType.Cpu, 80, "Interval CPU", "2000MHz") { Severity = AlertSeverity.Warning });
             using (SmtpListener smtp = new SmtpListener())
             {
                 Current.Smtp.Port = smtp.Port;
@@ -107,11 +107,11 @@ namespace SSM.Tests
                 DateTime raised = DateTime.Now.AddSeconds(-10);
 
                 Assert.Equal(raised, Monitor.SendAlerts(logs, raised, 60));
-                Assert.Null(smtp.WaitFor("Subject:", 1000));
+                Assert.Null(smtp.WaitFor("Interval CPU", 1000));
 
                 DateTime before = DateTime.Now;
                 Assert.InRange(Monitor.SendAlerts(logs, raised, 5), before, DateTime.Now);
-                Assert.NotNull(smtp.WaitFor("Subject: Server alert! Cpu", 20000));
+                Assert.NotNull(smtp.WaitFor("Interval CPU", 20000));
             }
         }
 
