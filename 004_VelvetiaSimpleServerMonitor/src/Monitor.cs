@@ -86,14 +86,14 @@ namespace Velvetia.SimpleServerMonitor
             try
             {
                 DataCollector.Run();
-                DataCollector.RaisedCpuWarning = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuWarning, Current.Cpu.WarningInterval);
-                DataCollector.RaisedCpuCritical = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuCritical, Current.Cpu.CriticalInterval);
-                DataCollector.RaisedMemoryWarning = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryWarning, Current.Memory.WarningInterval);
-                DataCollector.RaisedMemoryCritical = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryCritical, Current.Memory.CriticalInterval);
-                DataCollector.RaisedDiskWarning = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskWarning, Current.Disk.WarningInterval);
-                DataCollector.RaisedDiskCritical = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskCritical, Current.Disk.CriticalInterval);
-                DataCollector.RaisedNetworkWarning = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkWarning, Current.Network.WarningInterval);
-                DataCollector.RaisedNetworkCritical = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkCritical, Current.Network.CriticalInterval);
+                DataCollector.RaisedCpuWarning = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuWarning, Current.Cpu.WarningInterval, Current.Cpu.Enabled);
+                DataCollector.RaisedCpuCritical = SendAlerts(DataCollector.LastCpuLogs, DataCollector.RaisedCpuCritical, Current.Cpu.CriticalInterval, Current.Cpu.Enabled);
+                DataCollector.RaisedMemoryWarning = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryWarning, Current.Memory.WarningInterval, Current.Memory.Enabled);
+                DataCollector.RaisedMemoryCritical = SendAlerts(DataCollector.LastMemoryLogs, DataCollector.RaisedMemoryCritical, Current.Memory.CriticalInterval, Current.Memory.Enabled);
+                DataCollector.RaisedDiskWarning = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskWarning, Current.Disk.WarningInterval, Current.Disk.Enabled);
+                DataCollector.RaisedDiskCritical = SendAlerts(DataCollector.LastDiskLogs, DataCollector.RaisedDiskCritical, Current.Disk.CriticalInterval, Current.Disk.Enabled);
+                DataCollector.RaisedNetworkWarning = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkWarning, Current.Network.WarningInterval, Current.Network.Enabled);
+                DataCollector.RaisedNetworkCritical = SendAlerts(DataCollector.LastNetworkLogs, DataCollector.RaisedNetworkCritical, Current.Network.CriticalInterval, Current.Network.Enabled);
             }
             catch (Exception ex)
             {
@@ -104,11 +104,12 @@ namespace Velvetia.SimpleServerMonitor
         /// <summary>
         /// Once a state raised at the given time has lasted the interval in seconds, the alerts are
         /// e-mailed on a pool thread and the time returned is now, so while the state lasts the
-        /// next e-mail waits another interval. Otherwise the raised time is returned as it is.
+        /// next e-mail waits another interval. Otherwise, or when the category's alerts are not
+        /// enabled, the raised time is returned as it is.
         /// </summary>
-        internal static DateTime SendAlerts(LogItemCollection logs, DateTime raised, int interval)
+        internal static DateTime SendAlerts(LogItemCollection logs, DateTime raised, int interval, bool enabled)
         {
-            if (DateTime.Now < raised.AddSeconds(interval))
+            if (!enabled || DateTime.Now < raised.AddSeconds(interval))
             {
                 return raised;
             }

@@ -69,6 +69,7 @@ namespace SSM.Tests
                 Current.Email.From = "monitor@example.org";
                 Current.Email.To = "admin@example.org";
                 Current.Email.Subject = "Alert on [ITEM]";
+                Current.Memory.Enabled = true;
                 Current.Memory.WarningLoad = -1;
                 Current.Memory.WarningInterval = 0;
                 Current.Memory.CriticalLoad = 100;
@@ -95,7 +96,7 @@ namespace SSM.Tests
         }
 
         [Fact]
-        public void AlertsWaitForTheirIntervalAndThenAnotherOne()
+        public void AlertsWaitForTheirIntervalAndThenAnotherOneAndAreNotSentWhenTheirCategoryIsOff()
         {
             LogItemCollection logs = new LogItemCollection();
             logs.Add(new LogItem(MonitoredItemType.Cpu, 80, "Interval CPU", "2000MHz") { Severity = AlertSeverity.Warning });
@@ -106,11 +107,12 @@ namespace SSM.Tests
                 Current.Email.To = "admin@example.org";
                 DateTime raised = DateTime.Now.AddSeconds(-10);
 
-                Assert.Equal(raised, Monitor.SendAlerts(logs, raised, 60));
+                Assert.Equal(raised, Monitor.SendAlerts(logs, raised, 60, true));
+                Assert.Equal(raised, Monitor.SendAlerts(logs, raised, 5, false));
                 Assert.Null(smtp.WaitFor("Interval CPU", 1000));
 
                 DateTime before = DateTime.Now;
-                Assert.InRange(Monitor.SendAlerts(logs, raised, 5), before, DateTime.Now);
+                Assert.InRange(Monitor.SendAlerts(logs, raised, 5, true), before, DateTime.Now);
                 Assert.NotNull(smtp.WaitFor("Interval CPU", 20000));
             }
         }
@@ -127,7 +129,7 @@ namespace SSM.Tests
                 Current.Smtp.Port = closed.Port;
             }
 
-            Assert.True(Monitor.SendAlerts(logs, DateTime.Now.AddMinutes(-1), 30) > DateTime.Now.AddSeconds(-5));
+            Assert.True(Monitor.SendAlerts(logs, DateTime.Now.AddMinutes(-1), 30, true) > DateTime.Now.AddSeconds(-5));
             Assert.True(SpinWait.SpinUntil(() => _fixture.ReadLog("Errors.log").Contains("Could not send the alert e-mail."), 20000));
         }
 
