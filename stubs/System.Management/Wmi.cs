@@ -82,22 +82,30 @@ namespace System.Management
 
         internal void Add(string propertyName, object value)
         {
+            Add(propertyName, new Lazy<object>(() => value));
+        }
+
+        /// <summary>
+        /// A value that is worked out only when it is first read.
+        /// </summary>
+        internal void Add(string propertyName, Lazy<object> value)
+        {
             _properties[propertyName] = new PropertyData(value);
         }
     }
 
     public class PropertyData
     {
-        private readonly object _value;
+        private readonly Lazy<object> _value;
 
-        internal PropertyData(object value)
+        internal PropertyData(Lazy<object> value)
         {
             _value = value;
         }
 
         public object Value
         {
-            get { return _value; }
+            get { return _value.Value; }
         }
     }
 
@@ -135,7 +143,8 @@ namespace System.Management
                 .ToList();
             List<Dictionary<string, string>> logical = blocks.Where(b => b.ContainsKey("processor")).ToList();
             string hardware = blocks.Where(b => b.ContainsKey("Hardware")).Select(b => b["Hardware"]).FirstOrDefault();
-            ushort load = GetLoadPercentage();
+            // Measuring the load takes 250 ms, so it is done only when a caller reads it.
+            Lazy<object> load = new Lazy<object>(() => GetLoadPercentage());
             List<ManagementObject> processors = new List<ManagementObject>();
 
             foreach (IGrouping<string, Dictionary<string, string>> package in logical.GroupBy(b => Field(b, "physical id") ?? "0"))
