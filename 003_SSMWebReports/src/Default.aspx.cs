@@ -149,7 +149,10 @@ namespace SSM.WebReports
             foreach (ManagementObject obj in mgmtCollection)
             {
                 strCpu = "(" + obj.Properties["NumberOfLogicalProcessors"].Value + "x) " + obj.Properties["Name"].Value;
+                obj.Dispose();
             }
+            mgmtCollection.Dispose();
+            mgmtClass.Dispose();
 
             // This collapses runs of spaces in the WMI name down to single spaces.
             while (strCpu.Contains("  "))

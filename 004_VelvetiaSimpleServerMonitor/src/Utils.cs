@@ -42,9 +42,10 @@ namespace Velvetia.SimpleServerMonitor
             bool cpuCritical = false;
             LogItemCollection cpuLoadValue = new LogItemCollection();
             ManagementObjectSearcher cpuSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-            // The enumerator is disposed in the finally block, so the WMI objects are released
-            // even if reading a property throws.
-            IEnumerator enumerator = cpuSearcher.Get().GetEnumerator();
+            // The enumerator, the results and the searcher are disposed in the finally block, so
+            // the WMI objects are released even if reading a property throws.
+            ManagementObjectCollection cpuResults = cpuSearcher.Get();
+            IEnumerator enumerator = cpuResults.GetEnumerator();
             try
             {
                 ManagementObject queryObj;
@@ -89,6 +90,8 @@ namespace Velvetia.SimpleServerMonitor
                 {
                     (enumerator as IDisposable).Dispose();
                 }
+                cpuResults.Dispose();
+                cpuSearcher.Dispose();
             }
             RaisedCpuWarning = CheckRaisedAlert(cpuWarning, RaisedCpuWarning);
             RaisedCpuCritical = CheckRaisedAlert(cpuCritical, RaisedCpuCritical);

@@ -2,9 +2,10 @@
 // NotImplementedException. It holds only the members the monitor calls and answers the three
 // classes it asks for from this machine's /proc and /sys: Win32_Processor, Win32_TemperatureProbe
 // and Win32_Fan. Any other class has no objects. The real System.Management stays the reference
-// when building on Windows.
+// when building on Windows. Its objects hold nothing native, so disposing them releases nothing.
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -15,7 +16,7 @@ namespace System.Management
     /// <summary>
     /// Takes a query of the form "SELECT * FROM Class".
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : Component
     {
         private readonly string _className;
 
@@ -31,7 +32,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : Component
     {
         private readonly string _className;
 
@@ -46,7 +47,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -59,9 +60,13 @@ namespace System.Management
         {
             return _objects.GetEnumerator();
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObject
+    public class ManagementObject : Component
     {
         private readonly PropertyDataCollection _properties = new PropertyDataCollection();
 
