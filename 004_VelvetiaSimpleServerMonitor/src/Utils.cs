@@ -32,6 +32,10 @@ namespace Velvetia.SimpleServerMonitor
         private static LogItemCollection _LastDiskLogs;
         private static LogItemCollection _LastNetworkLogs;
         /// <summary>
+        /// Each adapter's bytes received and sent, and the time in ticks, at its last reading.
+        /// </summary>
+        private static readonly Dictionary<string, long[]> _LastNetworkBytes = new Dictionary<string, long[]>();
+        /// <summary>
         /// This supplies the total and available physical memory in bytes.
         /// </summary>
         private static readonly Microsoft.VisualBasic.Devices.Computer ThisComputer = new Microsoft.VisualBasic.Devices.Computer();
@@ -208,12 +212,21 @@ namespace Velvetia.SimpleServerMonitor
                 if (adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
                 {
                     IPv4InterfaceStatistics stats = adapter.GetIPv4Statistics();
-                    // Speed is in bits per second, and the byte counters are running totals, so
-                    // the ratio grows as the counters accumulate. Example: a speed of 1000000000
-                    // with 500000000 bytes received gives 50.
-                    double bandwidth = adapter.Speed;
-                    double inValue = (stats.BytesReceived / bandwidth) * 100;
-                    double outValue = (stats.BytesSent / bandwidth) * 100;
+                    // The byte counters are running totals, so the load is the bytes moved since
+                    // the adapter's last reading over the bytes its speed, in bits per second,
+                    // could move in that time. Example: a speed of 1000000000 over 8 seconds with
+                    // 500000000 bytes received gives 50. The first reading, or an adapter with no
+                    // speed, gives 0.
+                    long now = DateTime.Now.Ticks;
+                    long[] last;
+                    if (!_LastNetworkBytes.TryGetValue(adapter.Id, out last))
+                    {
+                        last = new long[] { stats.BytesReceived, stats.BytesSent, now };
+                    }
+                    _LastNetworkBytes[adapter.Id] = new long[] { stats.BytesReceived, stats.BytesSent, now };
+                    double bandwidth = adapter.Speed / 8.0 * TimeSpan.FromTicks(now - last[2]).TotalSeconds;
+                    double inValue = bandwidth > 0 ? ((stats.BytesReceived - last[0]) / bandwidth) * 100 : 0;
+                    double outValue = bandwidth > 0 ? ((stats.BytesSent - last[1]) / bandwidth) * 100 : 0;
                     // Convert.ToInt32(double) rounds to the nearest even integer and throws
                     // OverflowException outside the int range.
                     LogItem logItemIn = new LogItem(MonitoredItemType.Network, Convert.ToInt32(inValue), adapter.Name, "In " + stats.BytesReceived + " received");

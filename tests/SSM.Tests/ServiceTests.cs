@@ -236,6 +236,15 @@ namespace SSM.Tests
         }
 
         [Fact]
+        public void ANetworkReadingIsTheLoadSinceTheAdaptersLastReading()
+        {
+            DataCollector.GetNetwork();
+            Thread.Sleep(1000);
+
+            Assert.All(DataCollector.GetNetwork(), item => Assert.InRange(item.Value, 0, 100));
+        }
+
+        [Fact]
         public void CleanupDeletesLogsOlderThanKeepDays()
         {
             Current.Log.KeepDays = 7;
