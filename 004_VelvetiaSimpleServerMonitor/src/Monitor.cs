@@ -33,6 +33,7 @@ namespace Velvetia.SimpleServerMonitor
         private void InitializeComponent()
         {
             base.CanPauseAndContinue = true;
+            base.CanShutdown = true;
             base.ServiceName = "SSM";
         }
 

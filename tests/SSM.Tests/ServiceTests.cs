@@ -47,6 +47,7 @@ namespace SSM.Tests
                 SpinWait.SpinUntil(() => DataCollector.LastNetworkLogs != null, 20000);
                 Thread.Sleep(500);
                 Assert.Equal(string.Empty, _fixture.ReadLog(Today("Cpu")));
+                Assert.True(monitor.CanShutdown);
                 Current.Service.LoggedItemsCacheSize = 42;
             }
             finally
