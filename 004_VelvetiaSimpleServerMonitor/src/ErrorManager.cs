@@ -44,6 +44,11 @@ namespace Velvetia.SimpleServerMonitor
             message.Append(Environment.NewLine);
             message.Append("Stack trace: " + ex.StackTrace);
             message.Append(Environment.NewLine);
+            if (obj != null)
+            {
+                message.Append("Context: " + obj);
+                message.Append(Environment.NewLine);
+            }
             message.Append("------------------------------------------------------------------------------");
             message.Append(Environment.NewLine);
 
