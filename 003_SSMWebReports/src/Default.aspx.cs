@@ -261,15 +261,14 @@ namespace SSM.WebReports
                         }
                         else if (ip[j].Address.ToString() == NetworkSecondaryIP)
                         {
-                            maxSpeed = interfaces[i].Speed;
+                            if (string.IsNullOrEmpty(networkName)) maxSpeed = interfaces[i].Speed;
                             networkBackup = interfaces[i].Description;
                         }
                     }
                 }
 
-                // An address matching NetworkIP takes precedence, and NetworkSecondaryIP is used
-                // only when no such match exists. maxSpeed, however, keeps whichever matching
-                // interface was seen last.
+                // An address matching NetworkIP takes precedence, for the name and the speed, and
+                // NetworkSecondaryIP is used only when no such match exists.
                 if (string.IsNullOrEmpty(networkName))
                 {
                     networkName = networkBackup;
@@ -374,14 +373,15 @@ namespace SSM.WebReports
             // retried on the next full page load.
             if (cacheValue == null || string.IsNullOrEmpty(cacheValue.ToString()))
             {
-                // A URL of five characters or fewer counts as unset. If the setting is missing
-                // entirely, Length throws here outside the try block.
-                if (UptimeStatsUrl.Length > 5)
+                // A URL of five characters or fewer counts as unset, as does a missing setting.
+                if ((UptimeStatsUrl ?? string.Empty).Length > 5)
                 {
                     try
                     {
-                        var webClient = new WebClient();
-                        data = webClient.DownloadString(UptimeStatsUrl);
+                        using (var webClient = new WebClient())
+                        {
+                            data = webClient.DownloadString(UptimeStatsUrl);
+                        }
                         SetCache("UptimeStats", data);
                     }
                     catch (Exception ex)

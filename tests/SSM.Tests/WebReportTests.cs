@@ -13,6 +13,7 @@ namespace SSM.Tests
     /// <summary>
     /// Serves a copy of the web root as the README does, with fastcgi-mono-server4 behind nginx on
     /// free ports of 127.0.0.1, and an uptime-stats page that fails until a test lets it answer.
+    /// A second copy, whose Web.config removes the uptime-stats URL, is served under /nourl.
     /// </summary>
     public sealed class WebReportFixture : IDisposable
     {
@@ -33,13 +34,16 @@ namespace SSM.Tests
             CopyFolder(Path.Combine(part, "src"), site);
             string config = Path.Combine(site, "Web.config");
             File.WriteAllText(config, File.ReadAllText(config).Replace("UptimeStats.Url\" value=\"\"", "UptimeStats.Url\" value=\"http://127.0.0.1:" + stats + "/stats\""));
+            CopyFolder(Path.Combine(part, "src"), Path.Combine(_folder, "nourl"));
+            config = Path.Combine(_folder, "nourl", "Web.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<add key=\"SSM.WebReports.UptimeStats.Url\" value=\"\" />", "<remove key=\"SSM.WebReports.UptimeStats.Url\" />"));
             File.WriteAllText(Path.Combine(_folder, "nginx.conf"), File.ReadAllText(Path.Combine(part, "nginx.conf")).Replace("127.0.0.1:8080", "127.0.0.1:" + web).Replace("127.0.0.1:9000", "127.0.0.1:" + fastCgi));
 
             _stats.Prefixes.Add("http://127.0.0.1:" + stats + "/");
             _stats.Start();
             new Thread(ServeStats) { IsBackground = true }.Start();
 
-            ProcessStartInfo start = new ProcessStartInfo("fastcgi-mono-server4", "--applications=/:src --socket=tcp:127.0.0.1:" + fastCgi) { WorkingDirectory = _folder, UseShellExecute = false };
+            ProcessStartInfo start = new ProcessStartInfo("fastcgi-mono-server4", "--applications=/:src,/nourl:nourl --socket=tcp:127.0.0.1:" + fastCgi) { WorkingDirectory = _folder, UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             _fastCgi = Process.Start(start);
             Run("nginx", "-p " + _folder + "/ -c nginx.conf");
@@ -167,7 +171,7 @@ namespace SSM.Tests
         }
 
         [Fact]
-        public void UptimeStatsShowTheirErrorInPanErrorOrTheirTextInPlaceOfPanServiceUptime()
+        public void UptimeStatsShowTheirErrorInPanErrorOrTheirTextInPlaceOfPanServiceUptimeWhichAMissingUrlLeaves()
         {
             _web.StatsAnswer = null;
             string failed = _web.Get();
@@ -182,6 +186,11 @@ namespace SSM.Tests
             Assert.Contains("<b>Up 99.9% this month</b>", answered);
             Assert.DoesNotContain("id=\"PanServiceUptime\"", answered);
             Assert.DoesNotContain("id=\"PanError\"", answered);
+
+            string unset = new WebClient().DownloadString(_web.Url.Replace("/Default.aspx", "/nourl/Default.aspx"));
+
+            Assert.Contains("id=\"PanServiceUptime\"", unset);
+            Assert.DoesNotContain("id=\"PanError\"", unset);
         }
     }
 }
