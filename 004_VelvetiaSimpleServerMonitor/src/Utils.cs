@@ -217,16 +217,16 @@ namespace Velvetia.SimpleServerMonitor
                     // could move in that time. Example: a speed of 1000000000 over 8 seconds with
                     // 500000000 bytes received gives 50. The first reading, or an adapter with no
                     // speed, gives 0.
-                    long now = DateTime.Now.Ticks;
+                    long[] current = new long[] { stats.BytesReceived, stats.BytesSent, DateTime.Now.Ticks };
                     long[] last;
                     if (!_LastNetworkBytes.TryGetValue(adapter.Id, out last))
                     {
-                        last = new long[] { stats.BytesReceived, stats.BytesSent, now };
+                        last = current;
                     }
-                    _LastNetworkBytes[adapter.Id] = new long[] { stats.BytesReceived, stats.BytesSent, now };
-                    double bandwidth = adapter.Speed / 8.0 * TimeSpan.FromTicks(now - last[2]).TotalSeconds;
-                    double inValue = bandwidth > 0 ? ((stats.BytesReceived - last[0]) / bandwidth) * 100 : 0;
-                    double outValue = bandwidth > 0 ? ((stats.BytesSent - last[1]) / bandwidth) * 100 : 0;
+                    _LastNetworkBytes[adapter.Id] = current;
+                    double bandwidth = adapter.Speed / 8.0 * TimeSpan.FromTicks(current[2] - last[2]).TotalSeconds;
+                    double inValue = bandwidth > 0 ? ((current[0] - last[0]) / bandwidth) * 100 : 0;
+                    double outValue = bandwidth > 0 ? ((current[1] - last[1]) / bandwidth) * 100 : 0;
                     // Convert.ToInt32(double) rounds to the nearest even integer and throws
                     // OverflowException outside the int range.
                     LogItem logItemIn = new LogItem(MonitoredItemType.Network, Convert.ToInt32(inValue), adapter.Name, "In " + stats.BytesReceived + " received");
