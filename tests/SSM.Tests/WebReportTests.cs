@@ -27,7 +27,7 @@ namespace SSM.Tests
         {
             string part = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(part, "SSM.sln"))) part = Path.GetDirectoryName(part.TrimEnd('/'));
-            part = Path.Combine(part, "003_SSMWebReports");
+            part = Path.Combine(part, "SSM.WebReports");
             int web = FreePort(), fastCgi = FreePort(), stats = FreePort();
 
             string site = Path.Combine(_folder, "src");
