@@ -121,7 +121,7 @@ namespace Velvetia.SimpleServerMonitor
                         // from the 9th at 00:00 onward.
                         if (DateTime.Now.AddDays(-Current.Log.KeepDays) > Convert.ToDateTime(file + " 23:59:59"))
                         {
-                            System.IO.File.Delete(files[f]);
+                            File.Delete(files[f]);
                         }
                     }
                     catch (Exception ex)

@@ -49,9 +49,9 @@ namespace Velvetia.SimpleServerMonitor
             // Service control codes 128 to 255 are custom commands. Code 150 reloads settings in
             // place, but a running timer keeps its old period until the next pause and continue,
             // or a restart.
-            if (command == 150)
+            if (command == (int)CustomServiceCommand.LoadConfiguration)
             {
-                Velvetia.SimpleServerMonitor.Settings.Current.Load();
+                Current.Load();
             }
         }
 
@@ -72,7 +72,7 @@ namespace Velvetia.SimpleServerMonitor
             base.OnStart(args);
             // Settings must load before StartTimer, because the timer period is read from
             // PingInterval.
-            Velvetia.SimpleServerMonitor.Settings.Current.Load();
+            Current.Load();
             this.StartTimer();
         }
 
@@ -123,7 +123,7 @@ namespace Velvetia.SimpleServerMonitor
             // Due time 0 fires the first tick at once. The period is PingInterval seconds, so 30
             // gives 30000 ms. PingInterval must stay at or below 2147483, or the multiplication
             // overflows int. A PingInterval of 0 makes the callback run only once.
-            this.serviceTimer = new Timer(new TimerCallback(this.serviceTimer_DoWork), null, 0, Velvetia.SimpleServerMonitor.Settings.Current.Service.PingInterval * 1000);
+            this.serviceTimer = new Timer(new TimerCallback(this.serviceTimer_DoWork), null, 0, Current.Service.PingInterval * 1000);
         }
 
         private void StopTimer()
@@ -137,7 +137,7 @@ namespace Velvetia.SimpleServerMonitor
             // This runs on every pause, stop and shutdown, so buffered log lines and settings are
             // written before the process can end.
             LogManager.Flush();
-            Velvetia.SimpleServerMonitor.Settings.Current.Save();
+            Current.Save();
         }
     }
 }
