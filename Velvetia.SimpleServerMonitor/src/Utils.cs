@@ -3,11 +3,9 @@ namespace Velvetia.SimpleServerMonitor
     using Velvetia.Core.Utils;
     using Velvetia.SimpleServerMonitor.Settings;
     using System;
-    using System.Collections;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.IO;
-    using System.Linq;
     using System.Management;
     using System.Net.Mail;
     using System.Net.NetworkInformation;
@@ -46,25 +44,18 @@ namespace Velvetia.SimpleServerMonitor
             bool cpuCritical = false;
             LogItemCollection cpuLoadValue = new LogItemCollection();
             ManagementObjectSearcher cpuSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Processor");
-            // The enumerator, the results and the searcher are disposed in the finally block, so
-            // the WMI objects are released even if reading a property throws.
+            // The results and the searcher are disposed in the finally block, so the WMI objects
+            // are released even if reading a property throws.
             ManagementObjectCollection cpuResults = cpuSearcher.Get();
-            IEnumerator enumerator = cpuResults.GetEnumerator();
             try
             {
-                ManagementObject queryObj;
-                int value;
-                string title;
-                string description;
-                LogItem logItem;
-                while (enumerator.MoveNext())
+                foreach (ManagementObject queryObj in cpuResults)
                 {
-                    queryObj = (ManagementObject)enumerator.Current;
                     // Convert.ToInt32 returns 0 when LoadPercentage is null.
-                    value = Convert.ToInt32(queryObj.Properties["LoadPercentage"].Value);
-                    title = queryObj.Properties["Name"].Value.ToString().Trim();
-                    description = queryObj.Properties["CurrentClockSpeed"].Value.ToString();
-                    logItem = new LogItem(MonitoredItemType.Cpu, value, title, description + "MHz");
+                    int value = Convert.ToInt32(queryObj.Properties["LoadPercentage"].Value);
+                    string title = queryObj.Properties["Name"].Value.ToString().Trim();
+                    string description = queryObj.Properties["CurrentClockSpeed"].Value.ToString();
+                    LogItem logItem = new LogItem(MonitoredItemType.Cpu, value, title, description + "MHz");
                     // The Critical test runs second so that it overrides Warning. Reordering the
                     // two tests would leave critical items marked as Warning.
                     if (logItem.Value > Current.Cpu.WarningLoad)
@@ -90,10 +81,6 @@ namespace Velvetia.SimpleServerMonitor
             }
             finally
             {
-                if (enumerator is IDisposable)
-                {
-                    (enumerator as IDisposable).Dispose();
-                }
                 cpuResults.Dispose();
                 cpuSearcher.Dispose();
             }
@@ -125,13 +112,10 @@ namespace Velvetia.SimpleServerMonitor
         {
             bool diskWarning = false;
             bool diskCritical = false;
-            LogItemCollection diskLoadvalue = new LogItemCollection();
+            LogItemCollection diskLoadValue = new LogItemCollection();
             DriveInfo[] myDrives = DriveInfo.GetDrives();
-            int i = 0;
-            int lastIndex = myDrives.Length - 1;
-            for (i = 0; i <= lastIndex; i++)
+            foreach (DriveInfo drive in myDrives)
             {
-                DriveInfo drive = myDrives[i];
                 // Only drives that are ready and fixed are read. Size properties throw on drives
                 // that are not ready.
                 if (drive.IsReady && (drive.DriveType == DriveType.Fixed))
@@ -139,10 +123,10 @@ namespace Velvetia.SimpleServerMonitor
                     // Used percentage uses integer maths, multiplying before dividing in long so
                     // small drives keep precision. Example: 200 GB total with 50 GB free gives 100
                     // - 25 = 75.
-                    int value = Convert.ToInt32((long)(100L - ((100L * drive.AvailableFreeSpace) / drive.TotalSize)));
+                    int value = Convert.ToInt32(100L - ((100L * drive.AvailableFreeSpace) / drive.TotalSize));
                     string title = drive.Name;
-                    // Sizes are shown in KiB (0x400 = 1024), free space first.
-                    string description = (drive.AvailableFreeSpace / 0x400L) + "/" + (drive.TotalSize / 0x400L) + " free";
+                    // Sizes are shown in KiB, free space first.
+                    string description = (drive.AvailableFreeSpace / 1024L) + "/" + (drive.TotalSize / 1024L) + " free";
                     LogItem logItem = new LogItem(MonitoredItemType.Disk, value, title, description);
                     if (logItem.Value > Current.Disk.WarningLoad)
                     {
@@ -152,7 +136,7 @@ namespace Velvetia.SimpleServerMonitor
                     {
                         logItem.Severity = AlertSeverity.Critical;
                     }
-                    diskLoadvalue.Add(logItem);
+                    diskLoadValue.Add(logItem);
                     if (logItem.Severity == AlertSeverity.Warning)
                     {
                         diskWarning = true;
@@ -165,7 +149,7 @@ namespace Velvetia.SimpleServerMonitor
             }
             RaisedDiskWarning = CheckRaisedAlert(diskWarning, RaisedDiskWarning);
             RaisedDiskCritical = CheckRaisedAlert(diskCritical, RaisedDiskCritical);
-            return diskLoadvalue;
+            return diskLoadValue;
         }
 
         internal static LogItemCollection GetMemory()
@@ -175,9 +159,9 @@ namespace Velvetia.SimpleServerMonitor
             long Avail = Convert.ToInt64(ThisComputer.Info.AvailablePhysicalMemory);
             // Same formula as for disks. Example: 16 GB total with 4 GB available gives 100 - 25 =
             // 75.
-            int value = Convert.ToInt32((long)(100L - ((100L * Avail) / Total)));
+            int value = Convert.ToInt32(100L - ((100L * Avail) / Total));
             string title = "RAM";
-            string description = (Avail / 0x400L) + "/" + (Total / 0x400L) + " free";
+            string description = (Avail / 1024L) + "/" + (Total / 1024L) + " free";
             LogItem logItem = new LogItem(MonitoredItemType.Memory, value, title, description);
             if (logItem.Value > Current.Memory.WarningLoad)
             {
@@ -202,11 +186,8 @@ namespace Velvetia.SimpleServerMonitor
             bool networkCritical = false;
             LogItemCollection networkLoadValue = new LogItemCollection();
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
-            int i = 0;
-            int lastIndex = interfaces.Length - 1;
-            for (i = 0; i <= lastIndex; i++)
+            foreach (NetworkInterface adapter in interfaces)
             {
-                NetworkInterface adapter = interfaces[i];
                 // Only Ethernet adapters are sampled; wireless, loopback and tunnel adapters are
                 // skipped.
                 if (adapter.NetworkInterfaceType == NetworkInterfaceType.Ethernet)
@@ -560,13 +541,12 @@ namespace Velvetia.SimpleServerMonitor
             {
                 allItems.Add(item);
             }
-            int i = 0;
-            for (i = 0; i < allItems.Count; i++)
+            for (int i = 0; i < allItems.Count; i++)
             {
                 if (allItems[i].Severity == AlertSeverity.Critical)
                 {
                     alerts.Add(allItems[i]);
-                    for (int j = i + 1; j < allItems.Count(); j++)
+                    for (int j = i + 1; j < allItems.Count; j++)
                     {
                         if ((allItems[i].ItemType == allItems[j].ItemType) && (allItems[i].Title == allItems[j].Title))
                         {
