@@ -15,7 +15,7 @@ namespace SSM.BusinessLayer
 
         #endregion
 
-        #region Constructos
+        #region Constructors
 
         public LogItem()
         {

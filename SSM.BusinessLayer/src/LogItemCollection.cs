@@ -1,6 +1,5 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Linq;
 using SSM.BusinessLayer.Enums;
 
 namespace SSM.BusinessLayer
@@ -41,7 +40,7 @@ namespace SSM.BusinessLayer
                 if (allItems[i].Severity == AlertSeverity.Critical)
                 {
                     filteredCollection.Add(allItems[i]);
-                    for (int j = i + 1; j < allItems.Count(); j++)
+                    for (int j = i + 1; j < allItems.Count; j++)
                     {
                         if (allItems[i].MonitoredItem.Title ==
                             allItems[j].MonitoredItem.Title)

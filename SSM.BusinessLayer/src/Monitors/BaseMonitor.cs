@@ -21,7 +21,7 @@ namespace SSM.BusinessLayer.Monitors
         /// <summary>
         /// Gets the next performance monitor value.
         /// </summary>
-        /// <returns>A float containing the nect monitored value.</returns>
+        /// <returns>A float containing the next monitored value.</returns>
         public abstract float GetNextValue();
 
         /// <summary>

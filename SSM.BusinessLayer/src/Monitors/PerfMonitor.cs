@@ -28,7 +28,7 @@ namespace SSM.BusinessLayer.Monitors
         /// <summary>
         /// Gets the performance counter object.
         /// </summary>
-        /// <value>The p counter.</value>
+        /// <value>The performance counter.</value>
         public PerformanceCounter PCounter { get; set; }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace SSM.BusinessLayer.Monitors
         /// <summary>
         /// Gets the next performance monitor value.
         /// </summary>
-        /// <returns>A float containing the nect monitored value.</returns>
+        /// <returns>A float containing the next monitored value.</returns>
         public override float GetNextValue()
         {
             // Rate and percentage counters need two samples, so the first call on a new counter
