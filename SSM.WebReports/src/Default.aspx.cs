@@ -171,7 +171,7 @@ namespace SSM.WebReports
 
         private void GetServerInfo_Disk()
         {
-            long totalDiskKb = 0;
+            long totalDiskBytes = 0;
 
             var drives = DriveInfo.GetDrives();
 
@@ -180,12 +180,12 @@ namespace SSM.WebReports
                 if (!drives[i].IsReady || drives[i].DriveType != DriveType.Fixed)
                     continue;
 
-                // TotalSize is in bytes, so the sum is bytes despite the variable name and is
-                // converted to KB below. Only fixed drives that are ready are counted.
-                totalDiskKb += drives[i].TotalSize;
+                // TotalSize is in bytes, so the sum is converted to KB below. Only fixed drives
+                // that are ready are counted.
+                totalDiskBytes += drives[i].TotalSize;
             }
 
-            LblInfoDisk.Text = IOUtil.GetSizeString(totalDiskKb / 1024);
+            LblInfoDisk.Text = IOUtil.GetSizeString(totalDiskBytes / 1024);
         }
 
         private void GetServerInfo_OS()
@@ -298,7 +298,7 @@ namespace SSM.WebReports
             // The monitor's Tag holds the link speed in bits per second, so dividing it by 8 gives
             // bytes per second to match the counter. Example: Tag 95,000,000 gives 11,875,000 B/s,
             // and 5,937,500 B/s received reads as 50.
-            var loadNetwork = (Convert.ToSingle(monitorNetwork.GetNextValue()) / (Convert.ToInt64(monitorNetwork.Tag) / 8) * 100);
+            var loadNetwork = monitorNetwork.GetNextValue() / (Convert.ToInt64(monitorNetwork.Tag) / 8) * 100;
 
             ScriptManager.RegisterStartupScript(this, typeof(Page), "GaugeNetwork", "SetGaugeValue(gaugeNetwork, " + loadNetwork.ToString("0") + ");", true);
         }
